@@ -206,8 +206,8 @@ namespace SForceWrapper.SForceAPI
                     iDepth++;
                 else if (!bQuoted && c == ')')
                     iDepth--;
-                else if (!bQuoted && iDepth == 0 && char.IsWhiteSpace(c) && string.Compare(sWhere, i + 1, "AND", 0, 3, StringComparison.OrdinalIgnoreCase) == 0
-                         && i + 4 < sWhere.Length && char.IsWhiteSpace(sWhere[i + 4]))
+                else if (!bQuoted && iDepth == 0 && char.IsWhiteSpace(c) && i + 4 < sWhere.Length && char.IsWhiteSpace(sWhere[i + 4])
+                         && string.Compare(sWhere, i + 1, "AND", 0, 3, StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     parts.Add(sWhere.Substring(iStart, i - iStart).Trim());
                     iStart = i + 4;

@@ -34,7 +34,7 @@ namespace SForceWrapper.SForceAPI
 
     public enum fieldType
     {
-        @string, textarea, phone, email, url, id, reference, boolean, date, datetime, picklist, @double, currency, percent, @int
+        @string, textarea, phone, email, url, id, reference, boolean, date, datetime, picklist, currency, percent, @int
     }
 
     public class Field
@@ -66,7 +66,7 @@ namespace SForceWrapper.SForceAPI
 
     public enum StatusCode
     {
-        INVALID_TYPE, INVALID_FIELD, INVALID_ID_FIELD, ENTITY_IS_DELETED
+        INVALID_TYPE, INVALID_FIELD, INVALID_ID_FIELD
     }
 
     public class Error
