@@ -238,7 +238,11 @@ namespace SForceWrapper.SForceAPI
             if (sOperator == ">")
             {
                 DateTime since = ParseTime(sLiteral);
-                return record => Value(type, record, sName) != null && ParseTime(Value(type, record, sName)) > since;
+                return record =>
+                {
+                    string sTime = Value(type, record, sName);
+                    return sTime != null && ParseTime(sTime) > since;
+                };
             }
             // a quoted string, or TRUE or FALSE
             string sValue = sLiteral.Length >= 2 && sLiteral.StartsWith("'") && sLiteral.EndsWith("'") ? sLiteral.Substring(1, sLiteral.Length - 2) : sLiteral;
