@@ -115,7 +115,7 @@ namespace Tests
             using (SmtpListener listener = new SmtpListener())
             {
                 string sFile = Path.GetTempFileName();
-                File.WriteAllText(sFile, "<email><to>a@example.com</to><to>b@example.com</to><from>from@example.com</from>" +
+                File.WriteAllText(sFile, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<email><to>a@example.com</to><to>b@example.com</to><from>from@example.com</from>" +
                     "<host>127.0.0.1</host><port>" + listener.Port + "</port><subject>Hello</subject><body>Body text</body></email>");
                 string sOutput;
                 int iExit = Run(out sOutput, "-file=" + sFile);

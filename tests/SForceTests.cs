@@ -77,11 +77,11 @@ namespace Tests
             SForce.SForce reused = Host();
             Assert.True(reused.SessionConnect(sUrl, sSession));
             Assert.True(reused.IsUpdated("A", Since));
+            // the owner filter takes the session's user
+            Assert.Contains(Open(reused, 'A'), c => c["Id"] == "003000000000001");
 
-            SForce.SForce madeUp = Host();
-            Assert.True(madeUp.SessionConnect(sUrl, "00Dmadeup"));
-            Assert.False(madeUp.IsUpdated("A", Since));
-            Assert.Contains("INVALID_SESSION_ID", File.ReadAllText(Path.Combine(m_sFolder, "sforce-error.log")));
+            reused.IsUpdated("X", Since);
+            Assert.Contains("MALFORMED_QUERY", File.ReadAllText(Path.Combine(m_sFolder, "sforce-error.log")));
         }
 
         [Fact]
@@ -165,6 +165,7 @@ namespace Tests
             string sTime;
             Assert.True(sf.GetServerTime(out sTime));
             Assert.False(sf.IsUpdated("D", sTime));
+            System.Threading.Thread.Sleep(1000);    // the server time has whole seconds
             string sAdded = Post(sf, "Add\tEvent\te3\tSubject=Added", "Update\tEvent\t" + sChanged + "\tLocation=Office", "Delete\t" + sDeleted)[0].Split('\t')[1];
             Assert.True(sf.IsUpdated("MD", sTime));
             Assert.False(sf.IsUpdated("M", sTime));

@@ -69,10 +69,18 @@ namespace ElroVia
                         bSuccess = true;
                         break;
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        sFailureReason += ex.ToString() + Environment.NewLine;
+                    }
+                    finally
+                    {
+                        if (smtpClient != null)
+                            smtpClient.Dispose();
                     }
                 }
+
+                mailMessage.Dispose();
 
             }
             catch (Exception ex)

@@ -62,7 +62,9 @@ namespace ElroVia
 
                 if (sFileName != null)
                 {
-                    ParseEmailFile(sFileName, out sHost, out iPort, out sPassword, out sTo, out sFrom, out sSubject, out sBody);
+                    // a file that can't be read shows the usage
+                    if (!ParseEmailFile(sFileName, out sHost, out iPort, out sPassword, out sTo, out sFrom, out sSubject, out sBody))
+                        sHost = null;
                 }
 
             }
@@ -150,7 +152,7 @@ namespace ElroVia
                     sXml = sr.ReadToEnd();
                     fileStream.Close();
                     xmlDoc.LoadXml(sXml);
-                    xmlNodeEmail = xmlDoc.FirstChild;
+                    xmlNodeEmail = xmlDoc.DocumentElement;
 
                     if (xmlNodeEmail.Name.Equals("Email", StringComparison.CurrentCultureIgnoreCase))
                     {

@@ -139,8 +139,8 @@ namespace SForce
         public bool SessionConnect(
             string sUrl, string sSessionId)
         {
-            // This reuses an existing session and skips the login step, so m_sUserId is not set
-            // here and the owner filters will contain whatever value it held before.
+            // This reuses an existing session and skips the login step; the user id for the owner
+            // filters is fetched with that session.
             m_binding = new SforceService();
 
             try
@@ -152,6 +152,8 @@ namespace SForce
                 m_binding.SessionHeaderValue.sessionId = sSessionId;
 
                 m_binding.Url = sUrl;
+
+                m_sUserId = m_binding.getUserInfo().userId;
 
                 return true;
             }
@@ -481,8 +483,8 @@ namespace SForce
 	        {
                 LogWrite("Exception: DLL IsUpdated('" + sConduits + "')");
                 ErrorLogWrite(e.Message, e);
-                // Any query error returns false, which means "not updated".
-                return false;
+                // A query error returns true, so that the caller synchronises and meets the error there.
+                return true;
 	        }
             }
 
@@ -891,9 +893,9 @@ namespace SForce
             try
             {
                 GetServerTimestampResult gstr = m_binding.getServerTimestamp();
-                // The "O" round-trip format keeps the offset and fractional seconds for the next
-                // since-time comparison.
-                sDateTime = gstr.timestamp.ToString("O");
+                // A dateTime literal that the query language accepts (UTC, whole seconds), for the
+                // next since-time comparison.
+                sDateTime = gstr.timestamp.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception e)
             {

@@ -237,6 +237,9 @@ namespace SForceWrapper.SForceAPI
             Check(type, sName);
             if (sOperator == ">")
             {
+                // a dateTime literal: YYYY-MM-DDThh:mm:ss, then Z or +hh:mm or -hh:mm
+                if (!Regex.IsMatch(sLiteral, @"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d(Z|[+-]\d\d:\d\d)$"))
+                    throw Fault("MALFORMED_QUERY", "value of filter criterion for field '" + sName + "' must be of type dateTime");
                 DateTime since = ParseTime(sLiteral);
                 return record =>
                 {
@@ -332,7 +335,7 @@ namespace SForceWrapper.SForceAPI
                             record["OwnerId"] = sUserId;
                         type.Records.Add(record);
                     }
-                    record["LastModifiedDate"] = DateTime.UtcNow.ToString("O");
+                    record["LastModifiedDate"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);     // whole seconds
                     return new SaveResult { success = true, id = record["Id"] };
                 }
                 catch (SoapException e)
