@@ -401,9 +401,9 @@ namespace SForce
                 if (cType == 'D' && sLastModified != null)
                 {
 
-                    DateTime endDatetime = DateTime.Parse(sLastModified);
-                    DateTime startDatetime = DateTime.UtcNow;
-                    m_deletedRecords = m_binding.getDeleted(newTable, endDatetime, startDatetime);
+                    DateTime startDatetime = DateTime.Parse(sLastModified);
+                    DateTime endDatetime = DateTime.UtcNow;
+                    m_deletedRecords = m_binding.getDeleted(newTable, startDatetime, endDatetime);
                     if (m_deletedRecords.deletedRecords != null)
                         LogWrite(m_deletedRecords.deletedRecords.GetLength(0) + " Deleted Records");
                 }
