@@ -437,13 +437,13 @@ namespace SForce
             m_binding.QueryOptionsValue.batchSizeSpecified = true;	// just for good luck
 
             string table = null;
-            char[] carry = sConduits.ToCharArray();
+            char[] caConduits = sConduits.ToCharArray();
 
             // The loop stops at the first conduit letter that has changes. A letter that is not
             // listed leaves table as it was from the last match, or null the first time.
-            for (int iLoop = 0; iLoop < carry.Length && fIsUpdated == false; iLoop++)
+            for (int iLoop = 0; iLoop < caConduits.Length && fIsUpdated == false; iLoop++)
             {
-                switch (carry[iLoop])
+                switch (caConduits[iLoop])
                 {
                     case 'A':
                         table = "Contact";
@@ -707,13 +707,13 @@ namespace SForce
                 }
 
                 char[] cDelimiter = { '\t' };
-                string[] tempvar = saCreateRecords[iBase + iLoop].Split(cDelimiter);
+                string[] saThisRecord = saCreateRecords[iBase + iLoop].Split(cDelimiter);
                 // The returned id list pairs the caller's own key (third tab field) with the new
                 // server Id or "Error", one line per created record in input order. saIds is
                 // filled by iBase + iLoop, and results go to iSaveCount, which keeps counting
                 // across batches, so both stay lined up with the input.
-                saIds[iBase + iLoop] = tempvar[2] + "\t";
-                m_soaCreateRecords[iLoop] = CreateStringToObject(tempvar);
+                saIds[iBase + iLoop] = saThisRecord[2] + "\t";
+                m_soaCreateRecords[iLoop] = CreateStringToObject(saThisRecord);
 
                 // save the last batch
                 if (iLoop == 199 || iLoop == iCreateCount - 1)
@@ -788,8 +788,8 @@ namespace SForce
                 }
 
                 char[] cDelimiter = { '\t' };
-                string[] tempvar = saUpdateRecords[iBase + iLoop].Split(cDelimiter);
-                m_soaUpdateRecords[iLoop] = UpdateStringToObject(tempvar);
+                string[] saThisRecord = saUpdateRecords[iBase + iLoop].Split(cDelimiter);
+                m_soaUpdateRecords[iLoop] = UpdateStringToObject(saThisRecord);
 
                 // save the last batch
                 if (iLoop == 199 || iLoop == iUpdateCount - 1)
@@ -1006,13 +1006,13 @@ namespace SForce
             // xmlElements stay null.
             for (int i = 3; i < iRecordLength; i++)
             {
-                string saTempRecord = saRecord[i];
-                int iLoc = saTempRecord.IndexOf("=");
+                string sField = saRecord[i];
+                int iLoc = sField.IndexOf("=");
                 xmlElements[i] = xmlDocument.CreateElement(
-                    saTempRecord.Substring(0, iLoc));
+                    sField.Substring(0, iLoc));
                 iLoc++;
                 xmlElements[i].InnerText = DecodeString(
-                    saTempRecord.Substring(iLoc));
+                    sField.Substring(iLoc));
             }
             sObject.Any = xmlElements;
 
@@ -1034,24 +1034,24 @@ namespace SForce
 
             for (int i = 3; i < iRecordLength; i++)
             {
-                string saTempRecord = saRecord[i];
+                string sField = saRecord[i];
 
-                int iLoc = saTempRecord.IndexOf("=");
+                int iLoc = sField.IndexOf("=");
 
-                string saName = saTempRecord.Substring(0, iLoc);
+                string sName = sField.Substring(0, iLoc);
                 iLoc++;
 
-                string saValue = saTempRecord.Substring(iLoc);
+                string sValue = sField.Substring(iLoc);
                 // An empty value means clear the field. It goes in fieldsToNull rather than being
                 // sent as an empty element.
-                if (saValue != "")
+                if (sValue != "")
                 {
-                    xmlElements[i] = xmlDocument.CreateElement(saName);
-                    xmlElements[i].InnerText = DecodeString(saValue);
+                    xmlElements[i] = xmlDocument.CreateElement(sName);
+                    xmlElements[i].InnerText = DecodeString(sValue);
                 }
                 else
                 {
-                    elementArray.Add(saName);
+                    elementArray.Add(sName);
                 }
             }
             sObject.Any = xmlElements;
