@@ -277,7 +277,6 @@ namespace ElroVia
             if (!bDecrypt) //from plain text to encrypted format
             {
                 string sTmpHex = "";
-                char[] sHexBuf = new char[10];
 
                 for (x = 0; x < cipher.Length; x++)
                 {
